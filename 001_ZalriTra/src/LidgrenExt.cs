@@ -471,6 +471,12 @@ namespace ZalriTra
 			return lHashtable;
 		}
 
+		public static void UpdateConnectionTimeout(this NetClient aClient, float aTimeout)
+		{
+			// The peer keeps this setting open after start, so a running client takes it at once.
+			aClient.Configuration.ConnectionTimeout = aTimeout;
+		}
+
 		private static NetBuffer ReadNetBuffer(this NetBuffer aNetBuffer)
 		{
 			int lLength = aNetBuffer.ReadInt32();

@@ -21,4 +21,9 @@ namespace ZalriTra
 
         SerializedObject = 0x01,
     }
+
+    public enum ChannelType
+    {
+        Default = 0,
+    }
 }

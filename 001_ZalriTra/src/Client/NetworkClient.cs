@@ -554,9 +554,8 @@ namespace ZalriTra.Client
         {
             if (!IsConnected || aMessage.IsEmpty)
             {
-                // The message goes back to the pool here, so this StreamingDataEvent must not be
-                // sent again.
-                myClient.Recycle(aMessage.Msg);
+                // The message is not sent, so this StreamingDataEvent may be filled and raised
+                // again.
                 return false;
             }
 
@@ -598,7 +597,7 @@ namespace ZalriTra.Client
             var message = myClient.CreateMessage();
             // The delegate header (operation byte, then target server id) comes before the normal
             // event body, so the whole event is nested inside it.
-            message.Write((byte)OperationType.DelegateOperation);
+            message.Write((byte)OperationType.ServerEventDataDelegate);
             message.Write(serverId);
             BuildEventMessage(message, aEventCode, aData, aRaiseEventOptions);
 
@@ -613,9 +612,9 @@ namespace ZalriTra.Client
         {
             // Wire order: operation byte, options, payload type, event code, sender id as a 64-bit
             // long, then the data.
-            outgoingMessage.Write((byte)OperationType.RaiseEvent);
+            outgoingMessage.Write((byte)OperationType.ServerEventData);
             aRaiseEventOptions.Write(outgoingMessage);
-            outgoingMessage.Write((byte)PayloadType.Bytes);
+            outgoingMessage.Write((byte)EventType.SerializedObject);
             outgoingMessage.Write(aEventCode);
             outgoingMessage.Write(myClient.UniqueIdentifier);
             outgoingMessage.Write(aData);
@@ -736,7 +735,7 @@ namespace ZalriTra.Client
             }
 
             var outgoing = myClient.CreateMessage();
-            outgoing.Write((byte)OperationType.UnregisterGlobalRoomsNotifier);
+            outgoing.Write((byte)OperationType.UnRegisterGlobalRoomsNotifier);
             var result = myClient.SendMessage(outgoing, NetDeliveryMethod.ReliableOrdered);
             myClient.FlushSendQueue();
             return result == NetSendResult.Sent;
@@ -823,7 +822,7 @@ namespace ZalriTra.Client
             }
 
             var outgoing = myClient.CreateMessage();
-            outgoing.Write((byte)OperationType.MonitorGetRoomCache);
+            outgoing.Write((byte)OperationType.ServerMonitorGetRoomCache);
             outgoing.Write(aRoomName);
             var result = myClient.SendMessage(outgoing, NetDeliveryMethod.Unreliable);
             myClient.FlushSendQueue();
@@ -848,7 +847,7 @@ namespace ZalriTra.Client
             int aInitialCapacity = 0)
         {
             // The caller fills the returned event and passes it to OpRaiseStreamingData, which
-            // either sends its message or recycles it.
+            // sends its message.
             return new StreamingDataEvent(myClient.CreateMessage(aInitialCapacity), aEventCode, aRaiseEventOptions,
                 (ulong)myClient.UniqueIdentifier);
         }
@@ -982,7 +981,7 @@ namespace ZalriTra.Client
             }
 
             var outgoing = myClient.CreateMessage();
-            outgoing.Write((byte)OperationType.RegisterSlaveServersNotifier);
+            outgoing.Write((byte)OperationType.ServerRegisterSlaveServerSync);
             var result = myClient.SendMessage(outgoing, NetDeliveryMethod.ReliableOrdered);
             myClient.FlushSendQueue();
             return result == NetSendResult.Sent;

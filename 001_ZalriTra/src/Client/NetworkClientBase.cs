@@ -37,6 +37,8 @@ namespace ZalriTra.Client
             // Lidgren drops discovery responses unless this type is enabled. Without it
             // OnDiscoveryResponse never fires.
             config.EnableMessageType(NetIncomingMessageType.DiscoveryResponse);
+            // Likewise OnConnectionLatencyUpdated never fires unless this type is enabled.
+            config.EnableMessageType(NetIncomingMessageType.ConnectionLatencyUpdated);
 
             // We're creating a NetClient because we only need to connect to a server.
             myClient = new NetClient(config);

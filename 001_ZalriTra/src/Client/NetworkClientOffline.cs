@@ -87,7 +87,7 @@ namespace ZalriTra.Client
         public StreamingDataEvent CreateStreamingData(byte aEventCode, RaiseEventOptions aRaiseEventOptions,
             int aInitialCapacity = 0)
         {
-            var message = new NetOutgoingMessage();
+            var message = myMessagePeer.CreateMessage();
 
             if (aInitialCapacity > 0)
             {
@@ -96,6 +96,9 @@ namespace ZalriTra.Client
 
             return new StreamingDataEvent(message, aEventCode, aRaiseEventOptions, LocalPlayer.ID);
         }
+
+        // Never started: it only makes the messages that CreateStreamingData hands out.
+        private readonly NetPeer myMessagePeer = new NetPeer(new NetPeerConfiguration("ZalriTra"));
 
         #region Public Properties
 

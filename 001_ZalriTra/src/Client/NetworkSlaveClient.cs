@@ -76,7 +76,7 @@ namespace ZalriTra.Client
 
             NetOutgoingMessage sendMsg = myClient.CreateMessage();
             // The first byte is the packet type, which selects how the rest is read.
-            sendMsg.Write((byte)LiteNetLibPacket.OpServerSlaveConnect);
+            sendMsg.Write((byte)OperationType.ServerSlaveConnected);
             sendMsg.Write(port);
             sendMsg.Write(serverName);
 
@@ -112,7 +112,7 @@ namespace ZalriTra.Client
             }
 
             NetOutgoingMessage sendMsg = myClient.CreateMessage();
-            sendMsg.Write((byte)LiteNetLibPacket.OpSlaveServerPlayerConnected);
+            sendMsg.Write((byte)OperationType.ServerSlavePlayerConnected);
             player.Write(sendMsg);
 
             NetSendResult result = myClient.SendMessage(sendMsg, NetDeliveryMethod.ReliableOrdered, (int)ChannelType.Default);
@@ -129,7 +129,7 @@ namespace ZalriTra.Client
             }
 
             NetOutgoingMessage sendMsg = myClient.CreateMessage();
-            sendMsg.Write((byte)LiteNetLibPacket.OpSlaveServerPlayerDisconnected);
+            sendMsg.Write((byte)OperationType.ServerSlavePlayerDisconnected);
             // A disconnect carries only the player id, not the whole player.
             sendMsg.Write(player.ID);
 
@@ -147,7 +147,7 @@ namespace ZalriTra.Client
             }
 
             NetOutgoingMessage sendMsg = myClient.CreateMessage();
-            sendMsg.Write((byte)LiteNetLibPacket.OpSlaveRoomCreated);
+            sendMsg.Write((byte)OperationType.ServerSlaveCreateRoom);
             room.Write(sendMsg);
 
             NetSendResult result = myClient.SendMessage(sendMsg, NetDeliveryMethod.ReliableOrdered, (int)ChannelType.Default);
@@ -164,7 +164,7 @@ namespace ZalriTra.Client
             }
 
             NetOutgoingMessage sendMsg = myClient.CreateMessage();
-            sendMsg.Write((byte)LiteNetLibPacket.OpSlaveRoomJoined);
+            sendMsg.Write((byte)OperationType.ServerSlaveJoinRoom);
             sendMsg.Write(player.ID);
             // Joins and leaves name the room by Name, not ID.
             sendMsg.Write(room.Name);
@@ -183,7 +183,7 @@ namespace ZalriTra.Client
             }
 
             NetOutgoingMessage sendMsg = myClient.CreateMessage();
-            sendMsg.Write((byte)LiteNetLibPacket.OpSlaveRoomLeft);
+            sendMsg.Write((byte)OperationType.ServerSlaveLeaveRoom);
             sendMsg.Write(player.ID);
             sendMsg.Write(room.Name);
 
@@ -201,7 +201,7 @@ namespace ZalriTra.Client
             }
 
             NetOutgoingMessage sendMsg = myClient.CreateMessage();
-            sendMsg.Write((byte)LiteNetLibPacket.OpSlaveServerPlayerPropertiesSet);
+            sendMsg.Write((byte)OperationType.ServerSlavePlayerSetProperties);
             sendMsg.Write(player.ID);
             // Only the passed properties are sent, not the player's full property set.
             LidgrenExt.Write(sendMsg, props);
@@ -220,7 +220,7 @@ namespace ZalriTra.Client
             }
 
             NetOutgoingMessage sendMsg = myClient.CreateMessage();
-            sendMsg.Write((byte)LiteNetLibPacket.OpSlaveRoomPropertiesSet);
+            sendMsg.Write((byte)OperationType.ServerSlaveRoomSetProperties);
             // The room is again identified by its name.
             sendMsg.Write(room.Name);
             LidgrenExt.Write(sendMsg, props);

@@ -22,10 +22,10 @@ namespace ZalriTra.Data
         {
             Msg = aMessage;
 
-            Msg.Write((byte)LidgrenCode.RaiseEvent);
+            Msg.Write((byte)OperationType.ServerEventData);
             aRaiseEventOptions.Write(Msg);
 
-            Msg.Write((byte)EventCode.DataStream);
+            Msg.Write((byte)EventType.StreamingData);
             Msg.Write(aEventCode);
             Msg.Write(aClientId);
 

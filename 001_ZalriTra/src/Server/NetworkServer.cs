@@ -459,7 +459,7 @@ namespace ZalriTra.Server
 			Player player = myClients[targetId].myPlayer;
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ServerMonitorClientStats);
+			aOm.Write((byte)OperationType.MonitorPlayerStats);
 			aOm.Write(targetId);
 			player.Write(aOm);
 			aStatistics.Write(aOm);
@@ -477,7 +477,7 @@ namespace ZalriTra.Server
 
 
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ServerMonitorRoomStats);
+			aOm.Write((byte)OperationType.MonitorRoomStats);
 			aRoom.myRoom.Write(aOm);
 			aStatistics.Write(aOm);
 			myServer.SendMessage(aOm, aMessage.SenderConnection, NetDeliveryMethod.ReliableOrdered);
@@ -489,7 +489,7 @@ namespace ZalriTra.Server
 			NetStatistics aStatistics = new NetStatistics(myServer.Statistics, myStartTime);
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ServerMonitorServerStats);
+			aOm.Write((byte)OperationType.MonitorServerStats);
 			aOm.Write($"{Assembly.GetExecutingAssembly().GetName().Version} - PID: {Process.GetCurrentProcess().Id}");
 			aOm.Write(CpuUsage.GetUsage());
 			aOm.Write(aProc.WorkingSet64);
@@ -500,7 +500,7 @@ namespace ZalriTra.Server
 		private void HandleMonitorGetAllRooms(NetIncomingMessage aMessage)
 		{
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ServerMonitorGetAllRooms);
+			aOm.Write((byte)OperationType.MonitorAllRooms);
 			aOm.Write(myRooms.Keys.ToArray());
 			myServer.SendMessage(aOm, aMessage.SenderConnection, NetDeliveryMethod.ReliableOrdered);
 		}
@@ -508,7 +508,7 @@ namespace ZalriTra.Server
 		private void HandleMonitorGetAllClients(NetIncomingMessage aMessage)
 		{
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ServerMonitorGetAllClients);
+			aOm.Write((byte)OperationType.MonitorAllClients);
 			aOm.Write(myClients.Keys.ToArray());
 			myServer.SendMessage(aOm, aMessage.SenderConnection, NetDeliveryMethod.ReliableOrdered);
 		}
@@ -523,7 +523,7 @@ namespace ZalriTra.Server
 
 			ServerRoom aRoom = myRooms[aRoomName];
 			
-			aOm.Write((byte)OperationType.ServerMonitorGetRoomCache);
+			aOm.Write((byte)OperationType.MonitorGetRoomCache);
 			aOm.Write(aRoomName);
 			aOm.Write(aRoom.CachedEvents.ToArray());
 			myServer.SendMessage(aOm, aMessage.SenderConnection, NetDeliveryMethod.ReliableOrdered);
@@ -728,7 +728,7 @@ namespace ZalriTra.Server
 		private void SyncRoomsNames(ConnectedClient aClient = null)
 		{
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientRoomNamesUpdated);
+			aOm.Write((byte)OperationType.SyncRoomsNames);
 			aOm.Write(myRooms.Count);
 			foreach (KeyValuePair<string, ServerRoom> aPair in myRooms)
 			{
@@ -953,7 +953,7 @@ namespace ZalriTra.Server
 				return;
 
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlaveConnected);
+			aOm.Write((byte)OperationType.SlaveConnected);
 			aOm.Write(serverId);
 			remoteServer.Write(aOm);
 			
@@ -971,7 +971,7 @@ namespace ZalriTra.Server
 				return;
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlaveDisconnected);
+			aOm.Write((byte)OperationType.SlaveDisconnected);
 			aOm.Write(serverId);
 
 			myServer.SendMessage(aOm, mySlaveServerNotifiedConnectionsList, NetDeliveryMethod.ReliableOrdered, 1);
@@ -988,7 +988,7 @@ namespace ZalriTra.Server
 				return;
 
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlavePlayerConnected);
+			aOm.Write((byte)OperationType.SlavePlayerConnected);
 			aOm.Write(serverId);
 			player.Write(aOm);
 			
@@ -1006,7 +1006,7 @@ namespace ZalriTra.Server
 				return;
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlavePlayerDisconnected);
+			aOm.Write((byte)OperationType.SlavePlayerDisconnected);
 			aOm.Write(serverId);
 			aOm.Write(playerId);
 
@@ -1024,7 +1024,7 @@ namespace ZalriTra.Server
 				return;
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlaveCreateRoom);
+			aOm.Write((byte)OperationType.SlaveCreateRoom);
 			aOm.Write(serverId);
 			room.Write(aOm);
 
@@ -1043,7 +1043,7 @@ namespace ZalriTra.Server
 				return;
 
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlaveJoinRoom);
+			aOm.Write((byte)OperationType.SlaveJoinRoom);
 			aOm.Write(serverId);
 			aOm.Write(playerId);
 			aOm.Write(roomName);
@@ -1063,7 +1063,7 @@ namespace ZalriTra.Server
 				return;
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlaveLeaveRoom);
+			aOm.Write((byte)OperationType.SlaveLeaveRoom);
 			aOm.Write(serverId);
 			aOm.Write(playerId);
 			aOm.Write(roomName);
@@ -1083,7 +1083,7 @@ namespace ZalriTra.Server
 				return;
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlavePlayerSetProperties);
+			aOm.Write((byte)OperationType.SlavePlayerSetProperties);
 			aOm.Write(serverId);
 			aOm.Write(playerId);
 			aOm.Write(properties);
@@ -1103,7 +1103,7 @@ namespace ZalriTra.Server
 				return;
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlaveRoomSetProperties);
+			aOm.Write((byte)OperationType.SlaveRoomSetProperties);
 			aOm.Write(serverId);
 			aOm.Write(roomName);
 			aOm.Write(properties);
@@ -1119,7 +1119,7 @@ namespace ZalriTra.Server
 			AddSlaveNotificationClient(client);
 
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write((byte)OperationType.ClientSlaveSync);
+			aOm.Write((byte)OperationType.SyncSlaveServerFull);
 			mySlaveServers.Write(aOm);
 			myServer.SendMessage(aOm, client.myConnection, NetDeliveryMethod.ReliableOrdered, 1);
 		}

@@ -75,11 +75,11 @@ namespace ZalriTra.Server
         private void OnActionIncomingData(NetIncomingMessage aMessage)
         {
             // Rewinds to the start, since the message may already have been read past its type
-            // byte. Any code other than RaiseEvent is ignored.
+            // byte. Any code other than ServerEventData is ignored.
             aMessage.Position = 0L;
 
-            var type = (LidgrenCode)aMessage.ReadByte();
-            if (type == LidgrenCode.RaiseEvent)
+            var type = (OperationType)aMessage.ReadByte();
+            if (type == OperationType.ServerEventData)
             {
                 HandleEvent(aMessage);
             }
