@@ -26,6 +26,11 @@ namespace Tests
         public string Address => "127.0.0.1:" + Port;
         private readonly List<Action> myShutdowns = new List<Action>();
 
+        /// <summary>
+        /// Calls the action when the test ends, servers last.
+        /// </summary>
+        public void AtEnd(Action aShutdown) => myShutdowns.Add(aShutdown);
+
         public Loopback(bool aStart = true)
         {
             OneThreadContext.Install();
@@ -51,7 +56,7 @@ namespace Tests
             var connected = false;
             client.OnNotifyPlayerConnected = () => connected = true;
             client.Connect(aAddress ?? Address, false);
-            myShutdowns.Add(client.Shutdown);
+            AtEnd(client.Shutdown);
             WaitFor(() => connected && client.LocalPlayer.ID == client.ID, aName + " connecting");
             return client;
         }

@@ -129,7 +129,7 @@ namespace ZalriTra.Client
             return hailMessage;
         }
 
-        public void Connect(string aHost, bool aAutoConnect)
+        public void Connect(string aHost, bool aAutoConnect = false)
         {
             var baseUri = ExtractUri(aHost);
             Connect(baseUri.Host, baseUri.Port, aAutoConnect);

@@ -87,7 +87,7 @@ namespace SphinxLib.Jenkins
 
                 ret.Wait();
 
-                if (ret.Result == FileDownloader.ReturnValues.OK)
+                if (ret.Result == FileDownloader.ReturnValues.Success)
                 {
                     Process.Start(new ProcessStartInfo{ FileName = toupdate});
                 }

@@ -1,8 +1,6 @@
 using Lidgren.Network;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using SphinxLib.Database;
-using SphinxLib.Experience;
 using SphinxLib.FileReader;
 using SphinxLib.Logging;
 using ZalriTra.Client;
@@ -874,7 +872,7 @@ namespace SphinxLib.Network
             var raiseEventOptions = new RaiseEventOptions()
             {
                 CachingOption = EventCaching.DoNotCache,
-                Receivers = ReceiverGroup.OthersAll,
+                Receivers = ReceiverGroup.All,
                 RoomId = aRoomId
             };
 
