@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using SphinxLib.FileReader;
 using SphinxLib.Network;
 using Xunit;
@@ -114,6 +116,27 @@ namespace Tests.SphinxLib
             float ping = -1;
             op.OnPingUpdated = value => ping = value;
             WaitFor(() => ping >= 0, "a ping", 15000);
+        }
+
+        [Fact]
+        public void RequestedLogsAreUploaded()
+        {
+            DataFolder.Fill(("Logs/today.log", 0));
+            var uploads = new ConcurrentQueue<(string, byte[])>();
+            using var web = new WebServer(context =>
+            {
+                var body = new MemoryStream();
+                context.Request.InputStream.CopyTo(body);
+                uploads.Enqueue((context.Request.Headers["name"], body.ToArray()));
+            });
+            using var net = new Loopback();
+            var launcher = new Recorder(net, "launcher");
+            var op = new Recorder(net, "operator");
+            Assert.True(op.SendRequestLogs(new List<ulong> { launcher.ID }, web.Url + "logs"));
+            WaitFor(() => uploads.Count == 1, "the upload");
+            uploads.TryDequeue(out var upload);
+            Assert.Equal($"launcher ({launcher.NetworkClient.UserId})", upload.Item1);
+            Assert.Equal(new[] { "Logs/dxdiag.txt", "Logs/today.log" }, LogTests.Entries(upload.Item2));
         }
 
         [Fact]

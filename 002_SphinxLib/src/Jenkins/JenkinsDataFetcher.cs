@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
@@ -22,13 +24,20 @@ namespace SphinxLib.Jenkins
 {
     public class JenkinsDataFetcher
     {
-        private const string JenkinsUrl = "";
-        private const string JenkinsUser = "";
-        private const string JenkinsApiToken = "";
-        private const string ProjectNameSphinxTools = "";
+        // Each is read from the host's appSettings under its own name, with these defaults.
+        private static readonly string JenkinsUrl = Setting(nameof(JenkinsUrl), "");
+        private static readonly string JenkinsUser = Setting(nameof(JenkinsUser), "");
+        private static readonly string JenkinsApiToken = Setting(nameof(JenkinsApiToken), "");
+        private static readonly string ProjectNameSphinxTools = Setting(nameof(ProjectNameSphinxTools), "");
 
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private static readonly WebProxy Proxy = new WebProxy("http://192.168.178.1:8080");
+        private static readonly WebProxy Proxy = new WebProxy(Setting(nameof(Proxy), "http://192.168.178.1:8080"));
+
+        private static string Setting(string key, string defaultValue)
+        {
+            return ConfigurationManager.AppSettings[key] ?? defaultValue;
+        }
+
         public static JenkinsBuildInfo LatestSuccessfullJenkinsBuildInfo { get; private set; }
 
         public static JenkinsBuildInfo SphinxOperatorUpdateJenkinsBuildInfo { get; private set; }
@@ -48,7 +57,8 @@ namespace SphinxLib.Jenkins
             try
             {
                 Version currentOperatorVersion = Assembly.GetEntryAssembly().GetName().Version;
-                List<JenkinsBuildInfo> buildInfos = FetchBuildInfos("");
+                List<JenkinsBuildInfo> buildInfos = FetchBuildInfos(ProjectNameSphinxTools);
+                LatestSuccessfullJenkinsBuildInfo = buildInfos.FirstOrDefault(buildInfo => buildInfo.State == JenkinsBuildInfo.BuildState.Success);
 
                 SphinxOperatorUpdateJenkinsBuildInfo = null;
 
