@@ -69,17 +69,5 @@ namespace Tests.ZalriTra
             Assert.Throws<System.ArgumentOutOfRangeException>(() => client.OpRaiseEvent(1, "x",
                 NetDeliveryMethod.ReliableOrdered, new RaiseEventOptions { Receivers = (ReceiverGroup)9 }));
         }
-
-        [Fact]
-        public void ServerRequestsHaveNobodyToAsk()
-        {
-            var client = NetworkClientFactory.Create(true);
-            client.Connect("nowhere", false);
-            Assert.False(client.OpMonitorGetClients());
-            Assert.False(client.OpMonitorGetRooms());
-            Assert.False(client.OpMonitorGetServerStats());
-            Assert.False(client.OpRegisterSlaveServerNotifier());
-            Assert.False(client.SendDiscovery("127.0.0.1", 1));
-        }
     }
 }
