@@ -56,6 +56,9 @@ namespace SphinxLib
         /// </summary>
         public static void KillSphinxProcessByRoomId(string roomId)
         {
+            // An empty room id names no room: it is part of every command line.
+            if (string.IsNullOrEmpty(roomId))
+                return;
             foreach (Process process in Process.GetProcesses())
             {
                 try

@@ -85,8 +85,12 @@ namespace Tests.ZalriTra
                 responses.Select(response => response.Result).ToArray());
             Assert.Equal(2, owner.CurrentRoom.PlayerCount);
 
+            var ownerChanged = new List<string>();
+            owner.OnNotifyRoomOwnerChanged = () => ownerChanged.Add("owner");
+            guest.OnNotifyRoomOwnerChanged = () => ownerChanged.Add("guest");
             owner.OpLeaveRoom();
-            WaitFor(() => owner.CurrentRoom == null && guest.LocalPlayer.IsMasterClient, "the hand-over");
+            WaitFor(() => owner.CurrentRoom == null && guest.LocalPlayer.IsMasterClient && ownerChanged.Count > 0, "the hand-over");
+            Assert.Equal(new[] { "guest" }, ownerChanged);
             Assert.Equal(guest.ID, guest.CurrentRoom.Owner);
             Assert.Equal(new[] { guest.ID }, guest.CurrentRoom.Players.Keys);
 

@@ -613,7 +613,7 @@ namespace ZalriTra.Server
 					aNewOwner.IsMasterClient = true;
 					SyncPlayer(aNewOwner.ID);
 					
-					NotifyClient(aClient, OperationType.NotifyRoomOwnerChanged);
+					NotifyClient(myClients[aNewOwner.ID], OperationType.NotifyRoomOwnerChanged);
 				}
 				else
 				{
