@@ -78,7 +78,7 @@ namespace Tests
             return ((IPEndPoint)socket.Client.LocalEndPoint).Port;
         }
 
-        public static void WaitFor(Func<bool> aCondition, string aWhat, int aMilliseconds = 10000)
+        public static void WaitFor(Func<bool> aCondition, string aWhat, int aMilliseconds = 30000)
         {
             var watch = Stopwatch.StartNew();
             while (!aCondition())

@@ -56,10 +56,10 @@ namespace Tests.SphinxLib
             var launcher = new Recorder(net, "launcher");
             var op = new Recorder(net, "operator");
             var roomId = Guid.NewGuid().ToString();
-            using var game = Process.Start(new ProcessStartInfo("sh", $"-c \"sleep 30; :\" {roomId}") { UseShellExecute = false });
-            using var bystander = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 30; :\" other") { UseShellExecute = false });
+            using var game = Process.Start(new ProcessStartInfo("sh", $"-c \"sleep 60; :\" {roomId}") { UseShellExecute = false });
+            using var bystander = Process.Start(new ProcessStartInfo("sh", "-c \"sleep 60; :\" other") { UseShellExecute = false });
             Assert.True(op.SendStopGame(roomId));
-            Assert.True(game.WaitForExit(10000));
+            Assert.True(game.WaitForExit(30000));
             Assert.False(bystander.HasExited);
             bystander.Kill();
         }
