@@ -120,7 +120,7 @@ namespace ZalriTra
 			else if (aSerType.IsEnum)
 			{
 				aNetBuffer.Write((byte)SerializableType.TypeEnum);
-				aNetBuffer.Write((int)aData);
+				aNetBuffer.Write(Convert.ToInt32(aData));
 			}
 			else if (aSerType.IsArray)
 			{
@@ -449,8 +449,10 @@ namespace ZalriTra
 						for (int i = 0; i < lArrayLength; ++i)
 							lReturnArray[i] = aNetBuffer.ReadObject();
 
-						if (lArrayLength == 0) return lReturnArray;
-						var lCorrectTypeReturnArray = Array.CreateInstance(lReturnArray[0].GetType(), lArrayLength);
+						// The element type comes from the first element that isn't null.
+						object lFirst = Array.Find(lReturnArray, aElement => aElement != null);
+						if (lFirst == null) return lReturnArray;
+						var lCorrectTypeReturnArray = Array.CreateInstance(lFirst.GetType(), lArrayLength);
 						for (int i = 0; i < lArrayLength; ++i)
 							lCorrectTypeReturnArray.SetValue(lReturnArray[i], i);
 						return lCorrectTypeReturnArray;

@@ -44,6 +44,10 @@ namespace Tests.SphinxLib
             Assert.Equal(Content, File.ReadAllBytes(Path.Combine(myFolder, "sub/build.zip")));
             Assert.True(FileDownloader.VerifyFileExists(myFolder, "sub/build.zip"));
             Assert.Equal(Content.Length, reports.All.Last().TotalProgress);
+
+            options = new FileDownloader.DownloadOptions(myFolder, web.Url + "build.zip", "sub/build.zip") { ConfirmationFile = true, CancellationToken = new CancellationToken(true) };
+            Assert.Equal(FileDownloader.ReturnValues.Canceled, FileDownloader.DownloadAsync(options).Result);
+            Assert.False(FileDownloader.VerifyFileExists(myFolder, "sub/build.zip"));
         }
 
         [Fact]
@@ -56,8 +60,11 @@ namespace Tests.SphinxLib
             Assert.Equal(FileDownloader.ReturnValues.WrongHTTPStatusCode, FileDownloader.DownloadAsync(options).Result);
         }
 
-        [Fact]
-        public void DownloadResumesFromTheBytesHeld()
+        [Theory]
+        [InlineData("206 Partial Content\r\nAccept-Ranges: bytes")]
+        [InlineData("206 Partial Content")]
+        [InlineData("200 OK\r\nAccept-Ranges: bytes")]
+        public void DownloadResumesFromTheBytesHeld(string aResumeAnswer)
         {
             // A plain socket server: its first answer breaks off after 100000 bytes.
             var server = new TcpListener(IPAddress.Loopback, 0);
@@ -77,7 +84,8 @@ namespace Tests.SphinxLib
 
                     var range = request.ToString().Split('\n').FirstOrDefault(line => line.StartsWith("Range:"));
                     ranges.Enqueue(range?.Trim() ?? "none");
-                    var start = range == null ? 0 : int.Parse(range.Split('=')[1].Trim().TrimEnd('-'));
+                    // A 200 answer resends the whole file.
+                    var start = range == null || aResumeAnswer.StartsWith("200") ? 0 : int.Parse(range.Split('=')[1].Trim().TrimEnd('-'));
                     if (range == null)
                     {
                         // A chunked answer whose second chunk is garbage.
@@ -88,7 +96,7 @@ namespace Tests.SphinxLib
                     }
                     else
                     {
-                        var head = $"HTTP/1.1 206 Partial Content\r\nAccept-Ranges: bytes\r\nContent-Length: {Content.Length - start}\r\nConnection: close\r\n\r\n";
+                        var head = $"HTTP/1.1 {aResumeAnswer}\r\nContent-Length: {Content.Length - start}\r\nConnection: close\r\n\r\n";
                         stream.Write(Encoding.ASCII.GetBytes(head), 0, head.Length);
                         stream.Write(Content, start, Content.Length - start);
                     }
@@ -166,6 +174,11 @@ namespace Tests.SphinxLib
             Assert.True(FileDownloader.VerifyFileExists(Path.Combine(myFolder, "out"), "copy.bin"));
             Assert.Equal(Content.Length, reports.All.Last().TotalProgress);
             Assert.All(reports.All, report => Assert.Equal(Content.Length, report.Total));
+
+            // A copy that stops early is no success, and the old marker goes with the file it vouched for.
+            options = new FileDownloader.DownloadOptions(Path.Combine(myFolder, "out"), url, "copy.bin") { ConfirmationFile = true, CancellationToken = new CancellationToken(true) };
+            Assert.Equal(FileDownloader.ReturnValues.Canceled, FileDownloader.DownloadAsyncFromNas(options).Result);
+            Assert.False(FileDownloader.VerifyFileExists(Path.Combine(myFolder, "out"), "copy.bin"));
 
             var nowhere = new FileDownloader.DownloadOptions(myFolder, "//tmp/no-such-share/build.bin", "x.bin");
             Assert.Equal(FileDownloader.ReturnValues.UnspecificException, FileDownloader.DownloadAsyncFromNas(nowhere).Result);

@@ -94,8 +94,15 @@ namespace Tests.ZalriTra
             Assert.Equal(guest.ID, guest.CurrentRoom.Owner);
             Assert.Equal(new[] { guest.ID }, guest.CurrentRoom.Players.Keys);
 
+            // Joining another room leaves the one the guest is in, which closes.
+            var host = net.InRoom("host", "second");
+            guest.OpJoinRoom("second");
+            WaitFor(() => guest.CurrentRoom?.Name == "second" && lobby.RoomsNames.Contains("second") && !lobby.RoomsNames.Contains("room"), "the move");
+            Assert.Equal(2, guest.CurrentRoom.PlayerCount);
+
             guest.OpLeaveRoom();
-            WaitFor(() => lobby.RoomsNames.Count == 0, "the room to close");
+            host.OpLeaveRoom();
+            WaitFor(() => lobby.RoomsNames.Count == 0, "the rooms to close");
         }
 
         [Fact]

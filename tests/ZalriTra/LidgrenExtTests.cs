@@ -59,6 +59,7 @@ namespace Tests.ZalriTra
                 LidgrenExt.CustomDataReader = new VersionReader();
                 Assert.Equal(new Version(1, 2), RoundTrip(new Version(1, 2)));
                 Assert.Equal(new[] { new Version(3, 4) }, RoundTrip(new[] { new Version(3, 4) }));
+                Assert.Equal(new[] { null, new Version(3, 4) }, RoundTrip(new[] { null, new Version(3, 4) }));
 
                 var buffer = new NetBuffer();
                 buffer.Write(new Version(5, 6));

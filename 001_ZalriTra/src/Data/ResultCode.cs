@@ -13,5 +13,6 @@ namespace ZalriTra.Data
         ErrorClientIsAlreadyInThisRoom = 3,
         ErrorClientHasNoRoom = 4,
         ErrorClientIsNotInRoom = 5,
+        ErrorRoomsNotifierNotRegistered = 6,
     }
 }

@@ -133,8 +133,8 @@ namespace ZalriTra.Data
             {
                 s += $"\t{player.Key}, ";
                 // The owner is found by matching the dictionary key against Owner, not by the
-                // player object.
-                if (player.Key == Owner)
+                // player object; an owner entry whose player is null takes the null branch.
+                if (player.Key == Owner && player.Value != null)
                 {
                     s = s + player.Value.UserId + " (owner) \n";
                 }

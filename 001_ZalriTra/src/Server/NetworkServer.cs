@@ -485,12 +485,12 @@ namespace ZalriTra.Server
 
 		private void HandleMonitorGetServerStats(NetIncomingMessage aMessage)
 		{
-			Process aProc = Process.GetCurrentProcess();
+			using Process aProc = Process.GetCurrentProcess();
 			NetStatistics aStatistics = new NetStatistics(myServer.Statistics, myStartTime);
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
 			aOm.Write((byte)OperationType.MonitorServerStats);
-			aOm.Write($"{Assembly.GetExecutingAssembly().GetName().Version} - PID: {Process.GetCurrentProcess().Id}");
+			aOm.Write($"{Assembly.GetExecutingAssembly().GetName().Version} - PID: {aProc.Id}");
 			aOm.Write(CpuUsage.GetUsage());
 			aOm.Write(aProc.WorkingSet64);
 			aStatistics.Write(aOm);
@@ -613,7 +613,7 @@ namespace ZalriTra.Server
 					aNewOwner.IsMasterClient = true;
 					SyncPlayer(aNewOwner.ID);
 					
-					NotifyClient(myClients[aNewOwner.ID], OperationType.NotifyRoomOwnerChanged);
+					NotifyRoom(aRoom, OperationType.NotifyRoomOwnerChanged, null, null);
 				}
 				else
 				{
@@ -640,6 +640,7 @@ namespace ZalriTra.Server
 			if(aRoom.myRoom.Players.ContainsKey(aClient.myPlayer.ID))
 				return ResultCode.ErrorClientIsAlreadyInThisRoom;
 			
+			RoomLeave(aClient); // a client is in one room at a time: it leaves the one it is in
 			aRoom.myRoom.Players.Add(aClient.myPlayer.ID, aClient.myPlayer);
 
 
@@ -663,6 +664,7 @@ namespace ZalriTra.Server
 			}
 			else
 			{
+				RoomLeave(aClient); // a client is in one room at a time: it leaves the one it is in
 				Room aNewRoom = new Room(BitConverter.ToUInt64(NetUtility.ComputeSHAHash(System.Text.Encoding.ASCII.GetBytes(aRoomName)), 0), aRoomName, aClient.myPlayer.ID);
 				ServerRoom aServerRoom = new ServerRoom(aNewRoom);
 				OnRoomCreated?.Invoke(aServerRoom);
@@ -883,7 +885,7 @@ namespace ZalriTra.Server
 
 			if (!myGlobalNotifiedClients.ContainsKey(clientId))
 			{
-				return ResultCode.ErrorClientIsNotInRoom;
+				return ResultCode.ErrorRoomsNotifierNotRegistered;
 			}
 
 			myGlobalNotifiedClients.Remove(clientId);

@@ -95,8 +95,11 @@ namespace ZalriTra.Server
                         {
                             case NetIncomingMessageType.Error:
                             case NetIncomingMessageType.ErrorMessage:
-                            case NetIncomingMessageType.DebugMessage:
                                 level = LogLevel.Error;
+                                break;
+
+                            case NetIncomingMessageType.DebugMessage:
+                                level = LogLevel.All;
                                 break;
 
                             case NetIncomingMessageType.WarningMessage:

@@ -144,7 +144,7 @@ namespace SphinxLib.Logging
             startInfo.Arguments = "/dontskip /whql:off /t \"" + dxdiagFile + "\"";
             startInfo.FileName = "dxdiag";
 
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = startInfo,
                 EnableRaisingEvents = true

@@ -241,7 +241,9 @@ namespace SphinxLib.Network
                 if (!string.IsNullOrEmpty(directory))
                     Directory.CreateDirectory(directory);
 
-                // File.Create truncates an existing file, so resuming works only within one call.
+                // File.Create truncates an existing file, so resuming works only within one call,
+                // and the old marker goes first: it would vouch for the truncated file.
+                File.Delete(file + ".hash");
                 using (FileStream stream = File.Create(file, BUFFER_SIZE))
                 {
                     long totalProgress = 0L;
@@ -336,9 +338,10 @@ namespace SphinxLib.Network
                             Value = ReturnValues.WrongHTTPStatusCode,
                         };
                     }
-                    // Without byte-range support the server resends the whole file. The partial
-                    // file is truncated and counting restarts at zero so no bytes are duplicated.
-                    if (response.Headers["Accept-Ranges"] == null || response.Headers["Accept-Ranges"] != "bytes")
+                    // Only a 206 answer continues the bytes held; any other answer resends the whole
+                    // file. The partial file is then truncated and counting restarts at zero so no
+                    // bytes are duplicated.
+                    if (response.StatusCode != HttpStatusCode.PartialContent)
                     {
                         // We can't resume the download on this server, destroy all progress
                         totalProgress = 0L;
@@ -446,11 +449,12 @@ namespace SphinxLib.Network
 
                     using (FileStream sourceStream = new FileStream(url, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize, fileOptions))
                     {
+                        // The old marker would vouch for the file that FileMode.Create truncates.
+                        File.Delete(opt.Path + "\\" + opt.Filename + ".hash");
                         using (FileStream destinationStream = new FileStream(opt.Path + "\\" + opt.Filename, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, fileOptions))
                         {
-                            // This extension logs and swallows its own exceptions, including
-                            // cancellation, so the call returns normally even when the copy stops
-                            // early.
+                            // This extension logs and rethrows its exceptions, including
+                            // cancellation, so a copy that stops early gets no marker.
                             await sourceStream.CopyToAsync(destinationStream, opt.Progress, opt.CancellationToken, bufferSize).ConfigureAwait(false);
                         }
                     }
@@ -465,7 +469,7 @@ namespace SphinxLib.Network
                     }
                 }
             }
-            catch (TaskCanceledException e3)
+            catch (OperationCanceledException e3)
             {
                 Log.Warn("Download canceled " + opt.Url);
                 return ReturnValues.Canceled;

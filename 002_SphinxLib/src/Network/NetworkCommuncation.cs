@@ -349,7 +349,7 @@ namespace SphinxLib.Network
                 {
                     var actor = aPlayerId;
                     var statusObj = (Hashtable)aData;
-                    List<string> downloadedBuilds = ((string)statusObj[(byte)EventCode.BuildList] ?? "").Split('|').ToList();
+                    List<string> downloadedBuilds = ((string)statusObj[(byte)EventCode.BuildList] ?? "").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                     string loaderVersion = (string)statusObj[(byte)EventCode.LoaderVersion] ?? "0.0.0.0";
                     DoUpdateClientStatus(actor, loaderVersion, downloadedBuilds);
                 }

@@ -12,7 +12,7 @@ namespace SphinxLib.Network
 
         /// <summary>
         /// Reports after every chunk with source.Length as the total, so the source must be
-        /// seekable. Any exception, including cancellation, is logged and not rethrown.
+        /// seekable. Any exception, including cancellation, is logged and rethrown.
         /// </summary>
         public static async Task CopyToAsync(this Stream source, Stream destination, IProgress<ProcessProgress> progress, CancellationToken cancellationToken = default(CancellationToken), int bufferSize = 4096)
         {
@@ -35,6 +35,7 @@ namespace SphinxLib.Network
             catch (System.Exception e)
             {
                 Log.Error($"Issue reading data from NAS ", e);
+                throw;
             }
         }
     }
