@@ -147,7 +147,7 @@ namespace ZalriTra
 				else
 				{
 					int dCustomDataLengthBits = aNetBuffer.LengthBits;
-					aNetBuffer.Write((int)0);
+					aNetBuffer.Write(0);
 
 					int lPre = aNetBuffer.LengthBits;
 					CustomDataReader.Write(aNetBuffer, aData);

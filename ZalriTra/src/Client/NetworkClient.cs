@@ -91,11 +91,8 @@ namespace ZalriTra.Client
         {
             get
             {
-                float result;
                 // Reports 0 while there is no server connection.
-                result = myClient.ServerConnection?.AverageRoundtripTime ?? 0;
-
-                return result;
+                return myClient.ServerConnection?.AverageRoundtripTime ?? 0;
             }
         }
 
@@ -120,10 +117,10 @@ namespace ZalriTra.Client
 
         protected NetOutgoingMessage GetHailMessage()
         {
-            // Field order is the wire layout the server reads: a 32-bit int (the literal is an
-            // int), then the user description.
+            // Field order is the wire layout the server reads: the protocol version as a 32-bit
+            // int, then the user description.
             var hailMessage = myClient.CreateMessage();
-            hailMessage.Write(9);
+            hailMessage.Write(ProtocolVersionNumber.Value);
             var user = new UserDescription { NickName = LocalPlayer.NickName, UserId = LocalPlayer.UserId };
             user.Write(hailMessage);
             return hailMessage;
@@ -500,21 +497,21 @@ namespace ZalriTra.Client
         {
             // Header order is fixed: content type, then event code, then sender id.
             var contentType = aMessage.ReadByte();
-            var streamingType = aMessage.ReadByte();
+            var eventCode = aMessage.ReadByte();
             var senderId = aMessage.ReadUInt64();
-            // Content type 1 carries a single object read with ReadObject; any other value is
+            // A SerializedObject carries a single object read with ReadObject; any other value is
             // treated as raw streaming data.
-            if (contentType == 1)
+            if (contentType == (byte)EventType.SerializedObject)
             {
-                var aData = aMessage.ReadObject();
-                OnActionEventData?.Invoke(streamingType, aData, senderId);
+                var data = aMessage.ReadObject();
+                OnActionEventData?.Invoke(eventCode, data, senderId);
             }
             else
             {
                 // The raw message is passed on, positioned just past the sender id; the subscriber
                 // reads the payload itself. The same message then reaches OnActionIncomingData, at
                 // whatever position the subscriber left it.
-                OnActionStreamingData?.Invoke(streamingType, aMessage, senderId);
+                OnActionStreamingData?.Invoke(eventCode, aMessage, senderId);
             }
         }
 
@@ -913,12 +910,12 @@ namespace ZalriTra.Client
 
         private void HandleSlavePlayerDisconnected(NetIncomingMessage aMessage)
         {
-            // Reads the slave process id first, then the player id.
-            var processId = aMessage.ReadUInt64();
+            // Reads the slave id first, then the player id.
+            var slaveId = aMessage.ReadUInt64();
             var playerId = aMessage.ReadUInt64();
-            SlaveServers.RemovePlayer(processId, playerId);
+            SlaveServers.RemovePlayer(slaveId, playerId);
             OnHandleSlaveServerUpdated?.Invoke();
-            OnHandleSlavePlayerDisconnected?.Invoke(processId, playerId);
+            OnHandleSlavePlayerDisconnected?.Invoke(slaveId, playerId);
         }
 
         private void HandleSlaveCreateRoom(NetIncomingMessage aMessage)

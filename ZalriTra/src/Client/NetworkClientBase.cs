@@ -116,23 +116,19 @@ namespace ZalriTra.Client
 
                 // Verbose debug maps to Info, while plain debug below maps to All.
                 case NetIncomingMessageType.VerboseDebugMessage:
-                    var text1 = im.ReadString();
-                    OnLogMessage(LogLevel.Info, text1);
+                    OnLogMessage(LogLevel.Info, im.ReadString());
                     break;
 
                 case NetIncomingMessageType.ErrorMessage:
-                    var text2 = im.ReadString();
-                    OnLogMessage(LogLevel.Error, text2);
+                    OnLogMessage(LogLevel.Error, im.ReadString());
                     break;
 
                 case NetIncomingMessageType.WarningMessage:
-                    var text3 = im.ReadString();
-                    OnLogMessage(LogLevel.Warning, text3);
+                    OnLogMessage(LogLevel.Warning, im.ReadString());
                     break;
 
                 case NetIncomingMessageType.DebugMessage:
-                    var text4 = im.ReadString();
-                    OnLogMessage(LogLevel.All, text4);
+                    OnLogMessage(LogLevel.All, im.ReadString());
                     break;
 
                 default:

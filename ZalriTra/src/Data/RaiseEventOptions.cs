@@ -33,7 +33,7 @@ namespace ZalriTra.Data
             aOutgoingMessage.Write((byte)CachingOption);
             aOutgoingMessage.Write((byte)Receivers);
             aOutgoingMessage.Write(RoomId);
-            LidgrenExt.Write(aOutgoingMessage, (object)TargetActors);
+            LidgrenExt.Write(aOutgoingMessage, TargetActors);
         }
     }
 }

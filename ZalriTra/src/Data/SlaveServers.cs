@@ -91,16 +91,16 @@ namespace ZalriTra.Data
 
         public static SlaveServers Read(NetIncomingMessage message)
         {
-            SlaveServers tmp = new SlaveServers();
+            SlaveServers slaveServers = new SlaveServers();
             var amountOfServers = message.ReadInt32();
             for (int i = 0; i < amountOfServers; i++)
             {
                 var server = RemoteServer.Read(message);
                 // Add throws if two servers in one message share an ID.
-                tmp.Servers.Add(server.ID, server);
+                slaveServers.Servers.Add(server.ID, server);
             }
 
-            return tmp;
+            return slaveServers;
         }
 
         public void Write(NetOutgoingMessage message)

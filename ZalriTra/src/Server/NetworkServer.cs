@@ -102,7 +102,7 @@ namespace ZalriTra.Server
 		protected override void OnDiscoveryRequest(NetIncomingMessage aMessage)
 		{
 			NetOutgoingMessage aOm = myServer.CreateMessage();
-			aOm.Write(9);
+			aOm.Write(ProtocolVersionNumber.Value);
 			aOm.Write(myServerName);
 			myServer.SendDiscoveryResponse(aOm, aMessage.SenderEndPoint);
 		}
@@ -122,7 +122,7 @@ namespace ZalriTra.Server
 					break;
 				
 				case OperationType.ServerJoinOrCreateRoom:
-					HandleJoinorCreateRoom(aMessage);
+					HandleJoinOrCreateRoom(aMessage);
 					SyncRoomsGlobal(); // notify global registered
 					break;
 				
@@ -263,7 +263,7 @@ namespace ZalriTra.Server
 				OnRoomUpdated?.Invoke();
 		}
 
-		private void HandleJoinorCreateRoom(NetIncomingMessage aMessage)
+		private void HandleJoinOrCreateRoom(NetIncomingMessage aMessage)
 		{
 			string      aRoomName    = aMessage.ReadString();
 			RoomOptions aRoomOptions = RoomOptions.Read(aMessage);
@@ -347,7 +347,7 @@ namespace ZalriTra.Server
 			
 			NetOutgoingMessage aOm = myServer.CreateMessage();
 			aOm.Write(aData);
-			myServer.SendMessage(aOm, sender.myConnection, aMessage.DeliveryMethod, 0);
+			myServer.SendMessage(aOm, sender.myConnection, aMessage.DeliveryMethod, (int)ChannelType.Default);
 			myServer.FlushSendQueue();
 		}
 
@@ -431,7 +431,7 @@ namespace ZalriTra.Server
 				NetOutgoingMessage aOm = myServer.CreateMessage();
 				aOm.Write((byte)OperationType.EventData);
 				aOm.Write(eventData);
-				myServer.SendMessage(aOm, aReceivers, aMessage.DeliveryMethod, 0);
+				myServer.SendMessage(aOm, aReceivers, aMessage.DeliveryMethod, (int)ChannelType.Default);
 				myServer.FlushSendQueue();
 			}
 		}
@@ -551,7 +551,7 @@ namespace ZalriTra.Server
 				return;
 			
 			NetIncomingMessage aHail = aImSenderConnection.RemoteHailMessage;
-			aHail.ReadInt32(); // magic number 
+			aHail.ReadInt32(); // protocol version
 			UserDescription aClientData = UserDescription.Read(aHail);
 			ConnectedClient aClient = new ConnectedClient
 			{
@@ -723,7 +723,7 @@ namespace ZalriTra.Server
 			if(aConnections.Count == 0)
 				return;
 			
-			myServer.SendMessage(aOm, aConnections, NetDeliveryMethod.ReliableOrdered, 0);
+			myServer.SendMessage(aOm, aConnections, NetDeliveryMethod.ReliableOrdered, (int)ChannelType.Default);
 			myServer.FlushSendQueue();
 		}
 
@@ -740,7 +740,7 @@ namespace ZalriTra.Server
 			if(aClient != null)
 				myServer.SendMessage(aOm, aClient.myConnection, NetDeliveryMethod.ReliableOrdered);
 			else if(myServer.ConnectionsCount > 0)
-				myServer.SendMessage(aOm, myServer.Connections, NetDeliveryMethod.ReliableOrdered, 0);
+				myServer.SendMessage(aOm, myServer.Connections, NetDeliveryMethod.ReliableOrdered, (int)ChannelType.Default);
 			
 			myServer.FlushSendQueue();
 		}
@@ -772,7 +772,7 @@ namespace ZalriTra.Server
 					connections.Add(client.myConnection);
 				}
 				
-				myServer.SendMessage(aOm, connections, NetDeliveryMethod.ReliableOrdered, 0);
+				myServer.SendMessage(aOm, connections, NetDeliveryMethod.ReliableOrdered, (int)ChannelType.Default);
 			}
 			myServer.FlushSendQueue();
 		}
@@ -798,7 +798,7 @@ namespace ZalriTra.Server
 			if(aConnections.Count == 0)
 				return;
 			
-			myServer.SendMessage(aOm, aConnections, NetDeliveryMethod.ReliableOrdered, 0);
+			myServer.SendMessage(aOm, aConnections, NetDeliveryMethod.ReliableOrdered, (int)ChannelType.Default);
 			myServer.FlushSendQueue();
 		}
 
@@ -858,7 +858,7 @@ namespace ZalriTra.Server
 				NetOutgoingMessage aOm = myServer.CreateMessage();
 				aOm.Write((byte)OperationType.EventData);
 				aOm.Write(aRoom.CachedEvents[i]);
-				myServer.SendMessage(aOm, aConnections, NetDeliveryMethod.ReliableOrdered, 0);
+				myServer.SendMessage(aOm, aConnections, NetDeliveryMethod.ReliableOrdered, (int)ChannelType.Default);
 			}
 			
 			myServer.FlushSendQueue();

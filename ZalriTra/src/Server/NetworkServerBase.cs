@@ -16,7 +16,7 @@ namespace ZalriTra.Server
         /// Clients must send exactly this value as the first Int32 of their connection hail, or
         /// they are denied.
         /// </summary>
-        private const int ProtocolVersion = 9;
+        private const int ProtocolVersion = ProtocolVersionNumber.Value;
 
         protected readonly NetServer myServer;
         protected readonly AutoResetEvent myServerAutoResetEvent;

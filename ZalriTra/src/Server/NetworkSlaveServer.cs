@@ -68,8 +68,7 @@ namespace ZalriTra.Server
 
         private void RegisterAutoResetEvents()
         {
-            var clientReset = mySlaveClient.AutoResetEvent;
-            myAutoResetEvents = new WaitHandle[] { myServerAutoResetEvent, clientReset };
+            myAutoResetEvents = new WaitHandle[] { myServerAutoResetEvent, mySlaveClient.AutoResetEvent };
         }
 
         private void OnActionIncomingData(NetIncomingMessage aMessage)
