@@ -34,7 +34,7 @@ namespace SphinxLib.FileReader
             }
             catch (Exception e)
             {
-                Log.Error($"Couldn't create watcher", e);
+                Log.Error("Couldn't create watcher", e);
             }
         }
 
@@ -68,10 +68,9 @@ namespace SphinxLib.FileReader
         
         public string[] GetQuickStarts()
         {
-            string[] files = Directory.EnumerateFiles(Helper.GetQuickstartFolderPath(), _filePattern)
+            return Directory.EnumerateFiles(Helper.GetQuickstartFolderPath(), _filePattern)
                 .Select(Path.GetFileName)
                 .Select(s => s.Replace(Helper.QuickstartSavefileExtension, "")).ToArray();
-            return files;
         }
 
         public void Dispose()

@@ -137,12 +137,11 @@ namespace SphinxLib.FileReader
                     return;
                 }
                 string tracksString = File.ReadAllText(fullPath);
-                long fi_lastTime = fi.LastWriteTime.Ticks;
                 var trackingInformation = new TrackingData
                 {
                     RoomName = roomName,
                     ClientName = _clientName,
-                    FileInfoLastWriteTime = fi_lastTime,
+                    FileInfoLastWriteTime = fi.LastWriteTime.Ticks,
                     Tracks = tracksString
                 };
 
@@ -150,7 +149,7 @@ namespace SphinxLib.FileReader
             }
             catch (Exception e)
             {
-                Log.Warn($"Couldn't send tracking data", e);
+                Log.Warn("Couldn't send tracking data", e);
             }
         }
 

@@ -38,15 +38,15 @@ namespace SphinxLib.Jenkins
                     BuildNumberVal = tempInt;
                 }
                 Url = BuildAdapter.GetXmlNodeValue(aXmlContent, "url");
-                string modelInput = aBuildAdapter.GetSpecificBuildStatusXml(BuildNumber);
+                string buildStatusXml = aBuildAdapter.GetSpecificBuildStatusXml(BuildNumber);
                 int buildDuration = 0;
-                if (Int32.TryParse(BuildAdapter.GetXmlNodeValue(modelInput, "duration"), out tempInt))
+                if (Int32.TryParse(BuildAdapter.GetXmlNodeValue(buildStatusXml, "duration"), out tempInt))
                 {
                     buildDuration = tempInt;
                 }
 
                 LevelValue = 0;
-                XElement levelValEl = BuildAdapter.GetAllElementsWithNodeName(modelInput, "levelValue").FirstOrDefault();
+                XElement levelValEl = BuildAdapter.GetAllElementsWithNodeName(buildStatusXml, "levelValue").FirstOrDefault();
                 if (Int32.TryParse(levelValEl?.Value, out tempInt))
                 {
                     LevelValue = tempInt;
@@ -55,12 +55,12 @@ namespace SphinxLib.Jenkins
                 Level = string.Empty;
                 if (LevelValue > 0)
                 {
-                    Level = BuildAdapter.GetXmlNodeValue(modelInput, "level");
+                    Level = BuildAdapter.GetXmlNodeValue(buildStatusXml, "level");
                 }
 
                 try
                 {
-                    string description = BuildAdapter.GetXmlNodeValue(modelInput, "description");
+                    string description = BuildAdapter.GetXmlNodeValue(buildStatusXml, "description");
                     if (description.IndexOf("BuildMode: Profile", StringComparison.CurrentCultureIgnoreCase) >= 0)
                     {
                         BuildMode = EBuildMode.Profile;
@@ -85,7 +85,7 @@ namespace SphinxLib.Jenkins
 
                 if (buildDuration > 0)
                 {
-                    string result = BuildAdapter.GetXmlNodeValue(modelInput, "result");
+                    string result = BuildAdapter.GetXmlNodeValue(buildStatusXml, "result");
                     if (result.IndexOf("SUCCESS", StringComparison.InvariantCultureIgnoreCase) >= 0)
                     {
                         State = BuildState.Success;
@@ -114,7 +114,7 @@ namespace SphinxLib.Jenkins
 
                 if (State == BuildState.Success)
                 {
-                    IEnumerable<XElement> artifacts = BuildAdapter.GetAllElementsWithNodeName(modelInput, "artifact");
+                    IEnumerable<XElement> artifacts = BuildAdapter.GetAllElementsWithNodeName(buildStatusXml, "artifact");
                     foreach (XElement artifact in artifacts)
                     {
                         string fileName = BuildAdapter.GetXmlNodeValue(artifact.ToString(), "fileName");

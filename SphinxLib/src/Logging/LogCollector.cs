@@ -59,14 +59,14 @@ namespace SphinxLib.Logging
                                     long copySizeLimit = Math.Min(maxSize, inputStream.Length);
                                     do
                                     {
-                                        int curLog = inputStream.Read(outArray, 0, outArray.Length);
-                                        if (curLog == 0)
+                                        int bytesRead = inputStream.Read(outArray, 0, outArray.Length);
+                                        if (bytesRead == 0)
                                         {
                                             break;
                                         }
 
-                                        entrySize += curLog;
-                                        entryStream.Write(outArray, 0, curLog);
+                                        entrySize += bytesRead;
+                                        entryStream.Write(outArray, 0, bytesRead);
                                     } while (entrySize < copySizeLimit);
                                 }
                             }
@@ -90,7 +90,7 @@ namespace SphinxLib.Logging
                 return;
             }
 
-            fileList.AddRange(d.GetFiles("*.dat").ToList<FileInfo>());
+            fileList.AddRange(d.GetFiles("*.dat").ToList());
         }
 
         private static void AddScreenshotFileList(string directory, List<FileInfo> fileList)

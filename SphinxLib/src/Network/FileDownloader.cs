@@ -186,8 +186,7 @@ namespace SphinxLib.Network
             {
                 using (HttpWebResponse response = (HttpWebResponse) await webRequest.GetResponseAsync())
                 {
-                    long contentLength = response.ContentLength;
-                    return contentLength;
+                    return response.ContentLength;
                 }
             }
             catch (Exception e)
@@ -207,9 +206,7 @@ namespace SphinxLib.Network
             // The share connection stays open only while the length is read.
             using (new NasConnection(Path.GetDirectoryName(url), networkCredential))
             {
-                FileInfo fileInfo = new FileInfo(url);
-                long length = fileInfo.Length;
-                return length;
+                return new FileInfo(url).Length;
             }
         }
 
@@ -304,14 +301,14 @@ namespace SphinxLib.Network
                     }
                 }
             }
-            catch (TaskCanceledException e3)
+            catch (TaskCanceledException)
             {
                 Log.Warn("Download canceled " + MaskCredentials(opt.Url));
                 return ReturnValues.Canceled;
             }
-            catch (Exception e4)
+            catch (Exception e)
             {
-                Log.Warn("Exception while downloading " + MaskCredentials(opt.Url), e4);
+                Log.Warn("Exception while downloading " + MaskCredentials(opt.Url), e);
                 return ReturnValues.UnspecificException;
             }
 
@@ -405,18 +402,18 @@ namespace SphinxLib.Network
                     TotalProgress = totalProgress
                 };
             }
-            catch (WebException e2)
+            catch (WebException e)
             {
-                Log.Warn("Web Exception while downloading " + MaskCredentials(url), e2);
+                Log.Warn("Web Exception while downloading " + MaskCredentials(url), e);
                 return new DownloadReturnValue
                 {
                     Value = ReturnValues.WebException,
                     TotalProgress = totalProgress
                 };
             }
-            catch (ObjectDisposedException e3)
+            catch (ObjectDisposedException e)
             {
-                Log.Warn("Object disposed while downloading " + MaskCredentials(url), e3);
+                Log.Warn("Object disposed while downloading " + MaskCredentials(url), e);
                 return new DownloadReturnValue
                 {
                     Value = ReturnValues.ObjectDisposedException,
@@ -445,17 +442,16 @@ namespace SphinxLib.Network
                 using (new NasConnection(Path.GetDirectoryName(url), networkCredential))
                 {
                     FileOptions fileOptions = FileOptions.Asynchronous | FileOptions.SequentialScan;
-                    int bufferSize = BUFFER_SIZE;
 
-                    using (FileStream sourceStream = new FileStream(url, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize, fileOptions))
+                    using (FileStream sourceStream = new FileStream(url, FileMode.Open, FileAccess.Read, FileShare.Read, BUFFER_SIZE, fileOptions))
                     {
                         // The old marker would vouch for the file that FileMode.Create truncates.
                         File.Delete(opt.Path + "\\" + opt.Filename + ".hash");
-                        using (FileStream destinationStream = new FileStream(opt.Path + "\\" + opt.Filename, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, fileOptions))
+                        using (FileStream destinationStream = new FileStream(opt.Path + "\\" + opt.Filename, FileMode.Create, FileAccess.Write, FileShare.None, BUFFER_SIZE, fileOptions))
                         {
                             // This extension logs and rethrows its exceptions, including
                             // cancellation, so a copy that stops early gets no marker.
-                            await sourceStream.CopyToAsync(destinationStream, opt.Progress, opt.CancellationToken, bufferSize).ConfigureAwait(false);
+                            await sourceStream.CopyToAsync(destinationStream, opt.Progress, opt.CancellationToken, BUFFER_SIZE).ConfigureAwait(false);
                         }
                     }
                 }
@@ -469,14 +465,14 @@ namespace SphinxLib.Network
                     }
                 }
             }
-            catch (OperationCanceledException e3)
+            catch (OperationCanceledException)
             {
                 Log.Warn("Download canceled " + opt.Url);
                 return ReturnValues.Canceled;
             }
-            catch (Exception e4)
+            catch (Exception e)
             {
-                Log.Warn("Exception while downloading " + opt.Url, e4);
+                Log.Warn("Exception while downloading " + opt.Url, e);
                 return ReturnValues.UnspecificException;
             }
 
@@ -525,8 +521,7 @@ namespace SphinxLib.Network
                         using (var dataStream = response.GetResponseStream())
                         using (var reader = new StreamReader(dataStream, Encoding.ASCII))
                         {
-                            string responseFromServer = reader.ReadToEnd();
-                            return responseFromServer;
+                            return reader.ReadToEnd();
                         }
                     }
                 }
@@ -535,9 +530,9 @@ namespace SphinxLib.Network
                     Log.Warn("IO Exception while downloading " + url, e);
                     return "error";
                 }
-                catch (WebException e2)
+                catch (WebException e)
                 {
-                    Log.Warn("Web Exception while downloading " + url, e2);
+                    Log.Warn("Web Exception while downloading " + url, e);
                     return "error";
                 }
             }
@@ -563,8 +558,7 @@ namespace SphinxLib.Network
                 {
                     using (WebResponse response = await request.GetResponseAsync())
                     {
-                        string version = response.Headers.Get("Version");
-                        return version;
+                        return response.Headers.Get("Version");
                     }
                 }
                 catch (IOException)

@@ -16,7 +16,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using static SphinxLib.Network.NetworkCommuncation;
 
 namespace SphinxLib.Network
 {
@@ -244,8 +243,8 @@ namespace SphinxLib.Network
             NetworkClient.Connect(MasterServerAddress);
 
             //Create background thread: join/create OperatorRoom
-            var myThread = new Thread(Update) { IsBackground = true };
-            myThread.Start();
+            var thread = new Thread(Update) { IsBackground = true };
+            thread.Start();
         }
 
         /// <summary>
@@ -331,27 +330,25 @@ namespace SphinxLib.Network
 
                 case (byte)EventCode.ClientUpdateStatus:
                 {
-                    var actor = aPlayerId;
                     var progressObj = (Hashtable)aData;
 
-                    var role = (ClientUpdateProgress.UpdateStage)(byte)progressObj[(byte)EventCode.UpdateStage];
+                    var stage = (ClientUpdateProgress.UpdateStage)(byte)progressObj[(byte)EventCode.UpdateStage];
                     var curProgress = (long)progressObj[(byte)EventCode.UpdateProgress];
                     var total = (long)progressObj[(byte)EventCode.UpdateTotal];
                     var totalProgress = (long)progressObj[(byte)EventCode.UpdateTotalProgress];
 
-                    var progress = new ClientUpdateProgress(role, curProgress, total, totalProgress);
+                    var progress = new ClientUpdateProgress(stage, curProgress, total, totalProgress);
 
-                    DoProcessClientUpdateProgress(actor, progress);
+                    DoProcessClientUpdateProgress(aPlayerId, progress);
                 }
                 return;
 
                 case (byte)EventCode.ClientBuildStatus:
                 {
-                    var actor = aPlayerId;
                     var statusObj = (Hashtable)aData;
                     List<string> downloadedBuilds = ((string)statusObj[(byte)EventCode.BuildList] ?? "").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                     string loaderVersion = (string)statusObj[(byte)EventCode.LoaderVersion] ?? "0.0.0.0";
-                    DoUpdateClientStatus(actor, loaderVersion, downloadedBuilds);
+                    DoUpdateClientStatus(aPlayerId, loaderVersion, downloadedBuilds);
                 }
                 return;
 
@@ -437,22 +434,18 @@ namespace SphinxLib.Network
 
                 case (byte)EventCode.StopGameDelegate:
                 {
-                    {
-                        var stopGameMessage = (Hashtable)aData;
-                        var delegateRoomId = (ulong)stopGameMessage[(byte)EventCode.DelegateRoomId];
-                        DoStopGameDelegate(delegateRoomId);
-                    }
+                    var stopGameMessage = (Hashtable)aData;
+                    var delegateRoomId = (ulong)stopGameMessage[(byte)EventCode.DelegateRoomId];
+                    DoStopGameDelegate(delegateRoomId);
                 }
                 break;
 
                 case (byte)EventCode.RestartGameDelegate:
                 {
-                    {
-                        var stopGameMessage = (Hashtable)aData;
-                        var delegateRoomId = (ulong)stopGameMessage[(byte)EventCode.DelegateRoomId];
-                        var quickstart = (string)stopGameMessage[(byte)EventCode.DelegateQuickstart];
-                        DoRestartGameDelegate(delegateRoomId, quickstart);
-                    }
+                    var restartGameMessage = (Hashtable)aData;
+                    var delegateRoomId = (ulong)restartGameMessage[(byte)EventCode.DelegateRoomId];
+                    var quickstart = (string)restartGameMessage[(byte)EventCode.DelegateQuickstart];
+                    DoRestartGameDelegate(delegateRoomId, quickstart);
                 }
                 break;
 
@@ -1051,7 +1044,7 @@ namespace SphinxLib.Network
             {
                 Volatile.Write(ref serverFound, true);
                 cancelToken.Cancel();
-            };
+            }
 
             NetworkClient.OnNotifyDiscoveryResponse += CallBack;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using static SphinxLib.Network.NetworkCommuncation;
 
 namespace SphinxLib.Network
 {
@@ -35,26 +36,26 @@ namespace SphinxLib.Network
         {
             return new StartGameMessage
             {
-                MapName = (string) customContent[(byte) 2],
-                RoomName = (string) customContent[(byte) 3],
-                BuildNumber = (string) customContent[(byte) 4],
-                ExperienceGuid = (string) customContent[(byte) 15],
-                StartTime = (string) customContent[(byte) 16],
-                Language = (string) customContent[(byte) 27],
-                SpectatorLanguage = (string) customContent[(byte) 38],
-                IsSubtitles = Convert.ToBoolean(customContent[(byte) 28]),
-                VisualName = (string) customContent[(byte) 29],
-                IsEagleVision = Convert.ToBoolean(customContent[(byte) 37]),
-                IsStickMovement = Convert.ToBoolean(customContent[(byte) 51]),
-                PlayTime = Convert.ToInt32(customContent[(byte) 52]),
-                Difficulty = Convert.ToInt32(customContent[(byte) 53]),
-                RemoteServerEndpoint = (string) customContent[(byte) 39],
-                RemoteServerPort = Convert.ToInt32(customContent[(byte) 40]),
-                Quickstart = (string) customContent[(byte) 41],
-                TeamName = (string) customContent[(byte) 42],
-                EnforceSteamVR = Convert.ToBoolean(customContent[(byte) 43]),
-                IsSpectator = Convert.ToBoolean(customContent[(byte) 47]),
-                ExeFilename = (string) customContent[(byte) 50],
+                MapName = (string) customContent[(byte) EventCode.MapName],
+                RoomName = (string) customContent[(byte) EventCode.RoomName],
+                BuildNumber = (string) customContent[(byte) EventCode.BuildNumber],
+                ExperienceGuid = (string) customContent[(byte) EventCode.ExperienceGuid],
+                StartTime = (string) customContent[(byte) EventCode.StartTime],
+                Language = (string) customContent[(byte) EventCode.Language],
+                SpectatorLanguage = (string) customContent[(byte) EventCode.SpectatorLanguage],
+                IsSubtitles = Convert.ToBoolean(customContent[(byte) EventCode.Subtitles]),
+                VisualName = (string) customContent[(byte) EventCode.VisualName],
+                IsEagleVision = Convert.ToBoolean(customContent[(byte) EventCode.EagleVision]),
+                IsStickMovement = Convert.ToBoolean(customContent[(byte) EventCode.StickMovement]),
+                PlayTime = Convert.ToInt32(customContent[(byte) EventCode.PlayTime]),
+                Difficulty = Convert.ToInt32(customContent[(byte) EventCode.Difficulty]),
+                RemoteServerEndpoint = (string) customContent[(byte) EventCode.RemoteServerEndpoint],
+                RemoteServerPort = Convert.ToInt32(customContent[(byte) EventCode.RemoteServerPort]),
+                Quickstart = (string) customContent[(byte) EventCode.Quickstart],
+                TeamName = (string) customContent[(byte) EventCode.TeamName],
+                EnforceSteamVR = Convert.ToBoolean(customContent[(byte) EventCode.EnforceSteamVR]),
+                IsSpectator = Convert.ToBoolean(customContent[(byte) EventCode.IsSpectator]),
+                ExeFilename = (string) customContent[(byte) EventCode.ExeFilename],
             };
         }
 
@@ -66,26 +67,26 @@ namespace SphinxLib.Network
         {
             return new Hashtable
             {
-                {(byte) 2, MapName},
-                {(byte) 3, RoomName},
-                {(byte) 4, BuildNumber},
-                {(byte) 15, ExperienceGuid},
-                {(byte) 16, StartTime},
-                {(byte) 27, Language},
-                {(byte) 38, SpectatorLanguage},
-                {(byte) 28, IsSubtitles},
-                {(byte) 29, VisualName},
-                {(byte) 37, IsEagleVision},
-                {(byte) 51, IsStickMovement},
-                {(byte) 52, PlayTime},
-                {(byte) 53, Difficulty},
-                {(byte) 39, RemoteServerEndpoint},
-                {(byte) 40, RemoteServerPort},
-                {(byte) 41, Quickstart},
-                {(byte) 42, TeamName},
-                {(byte) 43, EnforceSteamVR},
-                {(byte) 47, IsSpectator},
-                {(byte) 50, ExeFilename},
+                {(byte) EventCode.MapName, MapName},
+                {(byte) EventCode.RoomName, RoomName},
+                {(byte) EventCode.BuildNumber, BuildNumber},
+                {(byte) EventCode.ExperienceGuid, ExperienceGuid},
+                {(byte) EventCode.StartTime, StartTime},
+                {(byte) EventCode.Language, Language},
+                {(byte) EventCode.SpectatorLanguage, SpectatorLanguage},
+                {(byte) EventCode.Subtitles, IsSubtitles},
+                {(byte) EventCode.VisualName, VisualName},
+                {(byte) EventCode.EagleVision, IsEagleVision},
+                {(byte) EventCode.StickMovement, IsStickMovement},
+                {(byte) EventCode.PlayTime, PlayTime},
+                {(byte) EventCode.Difficulty, Difficulty},
+                {(byte) EventCode.RemoteServerEndpoint, RemoteServerEndpoint},
+                {(byte) EventCode.RemoteServerPort, RemoteServerPort},
+                {(byte) EventCode.Quickstart, Quickstart},
+                {(byte) EventCode.TeamName, TeamName},
+                {(byte) EventCode.EnforceSteamVR, EnforceSteamVR},
+                {(byte) EventCode.IsSpectator, IsSpectator},
+                {(byte) EventCode.ExeFilename, ExeFilename},
             };
         }
     }

@@ -34,7 +34,7 @@ namespace SphinxLib.Network
             }
             catch (System.Exception e)
             {
-                Log.Error($"Issue reading data from NAS ", e);
+                Log.Error("Issue reading data from NAS ", e);
                 throw;
             }
         }
