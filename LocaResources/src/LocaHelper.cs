@@ -83,9 +83,9 @@ namespace LocaResources
         /// </summary>
         public static string DetermineLanguageCodeFromSystem()
         {
-            var i = CultureInfo.CurrentUICulture;
+            var culture = CultureInfo.CurrentUICulture;
 
-            switch (i.TwoLetterISOLanguageName)
+            switch (culture.TwoLetterISOLanguageName)
             {
                 case LanguageCodeEnglish:
                 case LanguageCodeSpanish:
@@ -95,7 +95,7 @@ namespace LocaResources
                 case LanguageCodeJapanese:
                 case LanguageCodeKorean:
                 case LanguageCodeRussian:
-                    return i.TwoLetterISOLanguageName;
+                    return culture.TwoLetterISOLanguageName;
                 // Every Portuguese region maps to Brazilian Portuguese.
                 case "pt":
                     return LanguageCodeBrazilianPortuguese;
@@ -103,22 +103,22 @@ namespace LocaResources
                 // family. A culture matching neither code whose parent chain reaches zh-hant gets
                 // Traditional Chinese.
                 case "zh":
-                    if (i.Equals(LanguageDatas[LanguageCodeSimplifiedChinese].CultureInfo))
+                    if (culture.Equals(LanguageDatas[LanguageCodeSimplifiedChinese].CultureInfo))
                     {
                         return LanguageCodeSimplifiedChinese;
                     }
 
-                    if (i.Equals(LanguageDatas[LanguageCodeTraditionalChinese].CultureInfo))
+                    if (culture.Equals(LanguageDatas[LanguageCodeTraditionalChinese].CultureInfo))
                     {
                         return LanguageCodeTraditionalChinese;
                     }
 
-                    if (IsChildOf(new CultureInfo("zh-hans"), i))
+                    if (IsChildOf(new CultureInfo("zh-hans"), culture))
                     {
                         return LanguageCodeSimplifiedChinese;
                     }
 
-                    if (IsChildOf(new CultureInfo("zh-hant"), i))
+                    if (IsChildOf(new CultureInfo("zh-hant"), culture))
                     {
                         return LanguageCodeTraditionalChinese;
                     }
